@@ -1,11 +1,11 @@
 #!/bin/bash
 # Builds the site and serves it on loopback: the SQL Server stand-in (stubs/SqlServer) on the sample
 # data, fastcgi-mono-server4 with the site under /rollup, and nginx in front. Ctrl-C stops them all.
-# DB_PORT, FCGI_PORT and WEB_PORT pick the ports; APPS adds "/path:web root" applications.
+# DB_PORT, FCGI_PORT and WEB_PORT pick the ports; APPS ("/path:web root,...") the applications.
 set -e
 cd "$(dirname "$0")"
 DB_PORT=${DB_PORT:-14330} FCGI_PORT=${FCGI_PORT:-9000} WEB_PORT=${WEB_PORT:-8080}
-APPS=/rollup:$PWD/web${APPS:+,$APPS}
+APPS=${APPS:-/rollup:$PWD/web}
 dotnet build src -nologo -v q
 mkdir -p stubs/SqlServer/bin
 mcs -nologo -out:stubs/SqlServer/bin/SqlServer.exe -r:System.Data -r:Mono.Data.Sqlite stubs/SqlServer/SqlServer.cs
