@@ -47,11 +47,7 @@ namespace WsusRollupViewer
         /// UnknownSyncStatus filter picks out -1 alone.
         /// </summary>
         private const string ComputerStatusReportQuery_SyncError = "c.DetectionResult != 0 and c.DetectionResult != -1";
-        /// <summary>
-        /// The alternatives are not parenthesised. That holds only while this is the sole condition
-        /// after where, so wrap it in parentheses before joining it to another condition with and.
-        /// </summary>
-        private const string ComputerStatusReportQuery_Needed    = "cs.NotInstalledCount != 0 or cs.InstalledPendingRebootCount != 0 or cs.DownloadedCount != 0";
+        private const string ComputerStatusReportQuery_Needed    = "(cs.NotInstalledCount != 0 or cs.InstalledPendingRebootCount != 0 or cs.DownloadedCount != 0)";
         private const string ComputerStatusReportQuery_RebootRequired= "cs.InstalledPendingRebootCount != 0";
         private const string ComputerStatusReportQuery_UnknownSyncStatus = "c.DetectionResult = -1";
         private const string ComputerStatusReportDefaultSortColumn = "c.FullDomainName";
