@@ -12,6 +12,7 @@ mcs -nologo -out:stubs/SqlServer/bin/SqlServer.exe -r:System.Data -r:Mono.Data.S
 RUN=$(mktemp -d)
 chmod 755 "$RUN"
 trap 'kill $(jobs -p) 2>/dev/null; rm -rf "$RUN"' EXIT
+trap exit INT TERM
 mono stubs/SqlServer/bin/SqlServer.exe "$DB_PORT" rollup rollup-viewer db/schema.sql stubs/SqlServer/sample-data.sql &
 fastcgi-mono-server4 --applications="$APPS" --socket=tcp:127.0.0.1:"$FCGI_PORT" &
 cat > "$RUN/nginx.conf" <<CONF
