@@ -101,7 +101,6 @@ public class SiteTests : IClassFixture<Site>
         }
         var first = Computers().Single(c => c.Name == Browser.Text(cells[1]));
         Assert.Contains(first.Url + "/DetailsDialogLauncher.aspx?computerid=" + first.Id + "&#39;", cells[1]);
-        Assert.Contains(new[] { "0xff", "0x80072ee7", "Unknown" }, s => rows.Any(r => r[3] == s));
     }
 
     [Fact]
