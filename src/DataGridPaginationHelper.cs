@@ -61,12 +61,12 @@ namespace WsusRollupViewer
 			dg.AllowPaging=true;
 			dg.AllowSorting=true;
 			// Keys are collected first because removing from Session while enumerating its keys
-			// breaks the enumeration. The prefix match clears page cookies of every grid in the
-			// session, not only dg.
+			// breaks the enumeration. Only dg's page cookies are cleared: after the prefix and the
+			// page index the key must be dg's ID and state key.
 			ArrayList sessionKeys = new ArrayList();	
 			foreach(string k in Session.Keys)
 			{
-				if(k.StartsWith(DataGridPaginationHelper.DgCookiePrefix))
+				if(k.StartsWith(DataGridPaginationHelper.DgCookiePrefix) && k.Substring(DataGridPaginationHelper.DgCookiePrefix.Length).TrimStart("0123456789".ToCharArray()) == dg.ID + DataGridPaginationHelper.LastPageCookie)
 					sessionKeys.Add(k);
 			}
 			foreach(string s in sessionKeys)

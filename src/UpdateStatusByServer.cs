@@ -47,7 +47,7 @@ namespace WsusRollupViewer {
             //Switching to use ServerLocality url because the server that this web site is running on
             // may not allow administrative connections,
             DataSet ds = ExecuteQueryAndReturnDataSet("select ServerUrl from server where IsRootServer = 1;Select count(*) from Server where IsRootServer=1");
-            string ServerUrl = ds.Tables[0].Rows[0][0].ToString();
+            string ServerUrl = ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0][0].ToString() : null;
             // count(*) comes back as a SQL int, so unboxing straight to int holds.
             int NumRootServers = (int)  ds.Tables[1].Rows[0][0];
             // The title links to the details dialog only when exactly one root server exists.

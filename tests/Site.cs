@@ -10,7 +10,7 @@ using System.Text.RegularExpressions;
 
 // Runs the README's start command on free loopback ports, with the site under /rollup and three more
 // copies of it: /badlogin (a wrong password), /badmode (a bad AuthenticationMode) and /noreboot (its
-// own database, where no computer needs a reboot).
+// own database, where no computer needs a reboot and no server is the root).
 public class Site : IDisposable
 {
     public readonly string Repo, Url;
@@ -37,7 +37,7 @@ public class Site : IDisposable
         App("badmode", db, "rollup-viewer", "kerberos");
         App("noreboot", otherDb, "rollup-viewer", "sa");
         string noReboot = Path.Combine(temp, "noreboot.sql");
-        File.WriteAllText(noReboot, "update ComputerSummary set InstalledPendingRebootCount = 0;");
+        File.WriteAllText(noReboot, "update ComputerSummary set InstalledPendingRebootCount = 0; update Server set IsRootServer = 0;");
         Start("mono", "stubs/SqlServer/bin/SqlServer.exe", otherDb.ToString(), "rollup", "rollup-viewer",
             "db/schema.sql", "stubs/SqlServer/sample-data.sql", noReboot);
         Url = "http://127.0.0.1:" + web + "/";

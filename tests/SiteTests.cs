@@ -175,7 +175,9 @@ public class SiteTests : IClassFixture<Site>
     {
         var servers = site.Inserts("Server");
         var update = Updates()[0];
-        Browser b = Dashboard().Click("TotalUpdates").Click(update.Title);
+        Browser b = Dashboard().Click("TotalUpdates");
+        string report = b.Page;
+        b.Click(update.Title);
         Assert.Contains("<span id=\"UpdateId\">" + update.Id + "</span>", b.Page);
         string root = servers.Single(s => s[3] == "1")[2];
         Assert.Matches("<a id=\"UpdateName\" href=\"[^\"]*" + Regex.Escape(root + "/DetailsDialogLauncher.aspx?updateid=" + update.Id + ":0&#39;") + "[^>]*>" + Regex.Escape(update.Title), b.Page);
@@ -189,5 +191,11 @@ public class SiteTests : IClassFixture<Site>
             var counts = site.Inserts("UpdateSummary").Single(s => s[0] == update.Id && s[1] == expected[i][0]);
             Assert.Equal(new[] { counts[2], counts[3], counts[4], counts[6], counts[5] }, rows[i].Skip(1).Select(Browser.Text));
         }
+        // The per-server grid leaves the report's page cookies alone: back on the report, Next goes on.
+        b.Page = report;
+        Assert.Equal(Updates().Select(u => u.Title).OrderBy(t => t), b.AllRows("UpdateSummaryDataGrid_All").Select(r => r[1]).OrderBy(t => t));
+        // With no root server the title is plain text.
+        Browser noRoot = Dashboard("noreboot").Click("TotalUpdates").Click(update.Title);
+        Assert.Contains("<a id=\"UpdateName\">" + update.Title + "</a>", noRoot.Page);
     }
 }
