@@ -356,8 +356,8 @@ namespace WsusRollupViewer
 		{
 			// Everything from the first "&nbsp;" in a header is treated as the icon and cut off,
 			// so header text must not contain "&nbsp;" itself.
-			string up= "&nbsp;<img border=0 src=" + this.Request.ApplicationPath + DataGridPaginationHelper.ascendingSortIconPath + ">";
-			string down= "&nbsp;<img border=0 src=" + this.Request.ApplicationPath + DataGridPaginationHelper.descendingSortIconPath + ">";
+			string up= "&nbsp;<img border=0 src=" + this.Request.ApplicationPath.TrimEnd('/') + DataGridPaginationHelper.ascendingSortIconPath + ">";
+			string down= "&nbsp;<img border=0 src=" + this.Request.ApplicationPath.TrimEnd('/') + DataGridPaginationHelper.descendingSortIconPath + ">";
 			foreach(DataGridColumn c in dg.Columns)
 			{
 				if(c.SortExpression==sortExpression)

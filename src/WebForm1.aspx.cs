@@ -174,11 +174,15 @@ namespace WsusRollupViewer
 			// check if it was login failure (cant access database). If so, redirect to login failed page.
 			catch(SqlException er)
 			{
-				// Only this error number transfers. Any other SqlException is caught here, and the
-				// page renders with whatever counts were filled before the failure.
+				// Only this error number transfers. Any other SqlException is thrown on, so the
+				// page does not render with the counts filled before the failure.
 				if(er.Number == 18456)
 				{
 					Server.Transfer("LoginFailed.aspx");
+				}
+				else
+				{
+					throw;
 				}
 			}
 		}
