@@ -75,7 +75,7 @@ namespace WsusRollupViewer
 			}
 		}
 
-		private void CacheLastPageCookie(DataGrid dg,DataRow dv,string stateKey)
+		private void CacheLastPageCookie(DataGrid dg,DataRow dr,string stateKey)
 		{
 			string[] identityColumns = (string[])Session[dg.ID + DataGridPaginationHelper.IdentityColumns];
 			string sortColumn = (string)Session[dg.ID + DataGridPaginationHelper.SortColumn];
@@ -88,7 +88,7 @@ namespace WsusRollupViewer
 				string[] columnComponents = sortColumn.Split('.');
 				identityColumn = columnComponents[1];
 			}
-			cookieValues.Add(dv[identityColumn].ToString());
+			cookieValues.Add(dr[identityColumn].ToString());
 			foreach(string c in identityColumns)
 			{
 				if(c != sortColumn)
@@ -99,7 +99,7 @@ namespace WsusRollupViewer
 						string[] columnComponents = c.Split('.');
 						identityColumn = columnComponents[1];
 					}
-					cookieValues.Add(dv[identityColumn].ToString());
+					cookieValues.Add(dr[identityColumn].ToString());
 				}
 			}				
 			Session[DataGridPaginationHelper.DgCookiePrefix + dg.CurrentPageIndex + dg.ID + stateKey]=cookieValues.ToArray(typeof(string));
@@ -172,7 +172,7 @@ namespace WsusRollupViewer
 				// On page 0 this key uses index -1, which is never stored, so the first page runs
 				// unfiltered.
 				string[] lastPageCookie=(string[])Session[DgCookiePrefix + (dg.CurrentPageIndex -1) + dg.ID + LastPageCookie];
-				string[] identityColumn=(string [])Session[dg.ID + DataGridPaginationHelper.IdentityColumns];
+				string[] identityColumns=(string [])Session[dg.ID + DataGridPaginationHelper.IdentityColumns];
 				int virtualItems=(int)Session[dg.ID + DataGridPaginationHelper.VirtualItemCount];
 				string query=(string)Session[dg.ID + DataGridPaginationHelper.CurrentQuery];
 				string sortColumn = (string)Session[dg.ID + DataGridPaginationHelper.SortColumn];
@@ -214,7 +214,7 @@ namespace WsusRollupViewer
 				// only if these columns together are unique.
 				ArrayList orderedColumns =new ArrayList();			
 				orderedColumns.Add(sortColumn);
-				foreach(string c in identityColumn)
+				foreach(string c in identityColumns)
 				{
 					if(c != sortColumn)
 					{

@@ -99,7 +99,7 @@ namespace WsusRollupViewer
         /// </summary>
         private void InitializeComponent()
         {
-            this.UpdateSummaryDataGrid_All.ItemCommand += new System.Web.UI.WebControls.DataGridCommandEventHandler(this.dgItemIndexChanged);
+            this.UpdateSummaryDataGrid_All.ItemCommand += new System.Web.UI.WebControls.DataGridCommandEventHandler(this.dgItemCommand);
             this.UpdateSummaryDataGrid_All.PageIndexChanged += new System.Web.UI.WebControls.DataGridPageChangedEventHandler(this.dgPageIndexChanged);
             this.UpdateSummaryDataGrid_All.SortCommand += new System.Web.UI.WebControls.DataGridSortCommandEventHandler(this.dgSortCommand);
             this.UpdateSummaryDataGrid_All.SelectedIndexChanged += new System.EventHandler(this.dgSelectedIndexChanged);
@@ -126,7 +126,7 @@ namespace WsusRollupViewer
         /// Any command from a data row hands its update ID and title to UpdateStatusForServers.aspx
         /// through pageStatus. Header, footer and pager commands are ignored.
         /// </summary>
-        private void dgItemIndexChanged(object source, System.Web.UI.WebControls.DataGridCommandEventArgs e)
+        private void dgItemCommand(object source, System.Web.UI.WebControls.DataGridCommandEventArgs e)
         {
             if ((e.Item.ItemType != ListItemType.Item) && (e.Item.ItemType != ListItemType.AlternatingItem))
             {
