@@ -162,7 +162,6 @@ namespace WsusRollupViewer
 		{
 			bool isDataBound=false;
 			SqlConnection cn = new SqlConnection();
-			SqlCommand cmd=new SqlCommand();
 			DataSet ds=null;
 			try
 			{
@@ -326,7 +325,6 @@ namespace WsusRollupViewer
 			}
 			finally
 			{
-				cmd.Dispose();
 				cn.Close();
 			}
 			return isDataBound;
@@ -393,19 +391,16 @@ namespace WsusRollupViewer
 		{
 			DataSet ds=new DataSet();
 			SqlConnection cn = new SqlConnection();
-			SqlCommand cmd =new SqlCommand();
 			try
 			{
 				cn.ConnectionString=Global.ConnectionString;
 				cn.Open();
 				SqlDataAdapter da=new SqlDataAdapter(query,cn);
-				ds=new DataSet();
 				da.Fill(ds);
 				return ds;
 			}
 			finally
 			{
-				cmd.Dispose();
 				cn.Close();
 			}
 		}

@@ -178,17 +178,17 @@ namespace WsusRollupViewer
             // Stored times are shifted to the server's local time zone. A value parsed with
             // unspecified kind is treated as UTC by ToLocalTime. The result is formatted in the
             // current culture.
-            DateTime lastSyncTime = Convert.ToDateTime(item.Cells[5].Text);
+            DateTime lastSyncTime = Convert.ToDateTime(lastSyncData.Text);
             lastSyncTime = lastSyncTime.ToLocalTime();
             lastSyncData.Text = lastSyncTime.ToString();
 
             TableCell lastReportTime = item.Cells[6];
-            lastSyncTime = Convert.ToDateTime(item.Cells[6].Text);
+            lastSyncTime = Convert.ToDateTime(lastReportTime.Text);
             lastSyncTime = lastSyncTime.ToLocalTime();
             lastReportTime.Text = lastSyncTime.ToString();
 
             // Specify the link information
-            System.Web.UI.WebControls.HyperLink hyperLink = (System.Web.UI.WebControls.HyperLink) ((WebControl) item.Cells[1]).Controls[0];
+            System.Web.UI.WebControls.HyperLink hyperLink = (System.Web.UI.WebControls.HyperLink) item.Cells[1].Controls[0];
             
             // During binding DataSource still holds the bound DataTable, and DataSetIndex picks
             // this item's row in it.

@@ -127,11 +127,11 @@ namespace WsusRollupViewer {
             }
 
             // Specify the link information
-            System.Web.UI.WebControls.HyperLink hyperLink = (System.Web.UI.WebControls.HyperLink)((WebControl)item.Cells[0]).Controls[0];
+            System.Web.UI.WebControls.HyperLink hyperLink = (System.Web.UI.WebControls.HyperLink)item.Cells[0].Controls[0];
 
             //Switching to use ServerLocality url because the server that this web site is running on
             // may not allow administrative connections,
-            DataSet ds = ExecuteQueryAndReturnDataSet(String.Format("select ServerUrl from server where ServerName='{0}'", Convert.ToString(hyperLink.Text).Replace("'", "''")));
+            DataSet ds = ExecuteQueryAndReturnDataSet(String.Format("select ServerUrl from server where ServerName='{0}'", hyperLink.Text.Replace("'", "''")));
             string serverUrl = ds.Tables[0].Rows[0][0].ToString();
             hyperLink.NavigateUrl = String.Format("javascript:void(window.open('{0}/DetailsDialogLauncher.aspx?updateid={1}:0', '_blank', 'top = ' + (window.screen.availHeight / 2 - 25) + 'px,left = ' + (window.screen.availWidth / 2 - 125) + 'px,directories = no,width = 250px,height = 25x,location = no, menubar = no,status = no,toolbar = no,resizable = yes'));",
                 serverUrl,UpdateId.Text
